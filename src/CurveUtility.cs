@@ -1,4 +1,3 @@
-using Grasshopper.Kernel.Geometry;
 using Rhino;
 using Rhino.Geometry;
 using System;

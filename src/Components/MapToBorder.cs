@@ -130,12 +130,7 @@ public class MapToBorder : GH_TaskCapableComponent<MapSolveResults>
         }
         else
         {
-            // This branch is reached only when res is null, so reading res.IsError here throws
-            // before any output is set.
-            if (res.IsError)
-            {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"One or more geometries failed to map to the target.");
-            }
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"One or more geometries failed to map to the target.");
             DA.SetData(0, null);
         }
     }

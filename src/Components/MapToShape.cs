@@ -127,11 +127,7 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
         }
         else
         {
-            // Res is null here, so this dereference throws instead of giving a warning.
-            if (res.IsError)
-            {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"One or more geometries failed to map to the target.");
-            }
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"One or more geometries failed to map to the target.");
             DA.SetData(0, null);
             DA.SetData(1, null);
         }

@@ -82,8 +82,8 @@ namespace ShapeMap.Components
 
         private void InitData()
         {
-            // The warning flags are reset only here in the constructor, so after a flag turns true
-            // it stays true on every later solve.
+            // Runs in the constructor and at the start of each solution, so the warnings tell of the
+            // current solve only.
             UuidList = new List<Guid>();
             _existClosedGeo = false;
             _existInvalidGeo = false;
@@ -91,6 +91,48 @@ namespace ShapeMap.Components
             _needOutputWarn = false;
         }
 
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            if (_isExpired)
+            {
+                return;
+            }
+
+            GeometryBase shape = null;
+            var symmetry = Plane.Unset;
+            DA.GetData(0, ref shape);
+            DA.GetData(1, ref _mode);
+            DA.GetData(2, ref _fineness);
+            DA.GetData(3, ref _tolerance);
+            DA.GetData(4, ref symmetry);
+
+            // A Surface is solved as a Brep; anything else, or invalid geometry, is code 2.
+            if (shape is Surface surface && surface.IsValid)
+            {
+                shape = Brep.CreateFromSurface(surface);
+            }
+            int code = 2;
+            string guid = null;
+            if (shape is Brep brep && brep.IsValid)
+            {
+                guid = HandleBrep(brep, symmetry, out code);
+            }
+            else if (shape is Mesh mesh && mesh.IsValid)
+            {
+                guid = HandleMesh(mesh, symmetry, out code);
+            }
+
+            DA.SetData(1, code);
+            if (code == 0)
+            {
+                UuidList.Add(new Guid(guid));
+                DA.SetData(2, new SolveData(guid));
+            }
+            _existClosedGeo |= code == 1;
+            _existInvalidGeo |= code == 2;
+            _existSolveError |= code == 3;
+        }
 
         /// <summary>
         /// Returns the native result id, or null with code 1 for a solid Brep, 6 when the solver
@@ -163,6 +205,7 @@ namespace ShapeMap.Components
         protected override void BeforeSolveInstance()
         {
             base.BeforeSolveInstance();
+            InitData();
             var doc = Grasshopper.Instances.ActiveDocument;
             ShapeMapInfo.AddDocumentToHandledDocList(doc);
 
@@ -258,8 +301,7 @@ namespace ShapeMap.Components
         }
         private void GenerateWarningInfo()
         {
-            // Only the list is rebuilt here; _needOutputWarn is never cleared, so an earlier
-            // warning keeps branch {1} in the output.
+            // Only the list is rebuilt here; InitData clears the flags at the start of each solution.
             WarningInfo = new List<GH_String>(); 
 
             if (_existClosedGeo)

@@ -75,8 +75,8 @@ namespace ShapeMap.Components
 
         private void InitData()
         {
-            // Warning flags are cleared only at construction, so they persist across solves in the
-            // same way as in ShapeSolverComponent.
+            // Warning flags are cleared at construction and at the start of each solution, as in
+            // ShapeSolverComponent.
             UuidList = new List<Guid>();
             _existClosedGeo = false;
             _existInvalidGeo = false;
@@ -84,6 +84,47 @@ namespace ShapeMap.Components
             _needOutputWarn = false;
         }
 
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            if (_isExpired)
+            {
+                return;
+            }
+
+            GeometryBase shape = null;
+            var symmetry = Plane.Unset;
+            DA.GetData(0, ref shape);
+            DA.GetData(1, ref _mode);
+            DA.GetData(2, ref _fineness);
+            DA.GetData(3, ref _tolerance);
+
+            // A Surface is solved as a Brep; anything else, or invalid geometry, is code 2.
+            if (shape is Surface surface && surface.IsValid)
+            {
+                shape = Brep.CreateFromSurface(surface);
+            }
+            int code = 2;
+            string guid = null;
+            if (shape is Brep brep && brep.IsValid)
+            {
+                guid = HandleBrep(brep, symmetry, out code);
+            }
+            else if (shape is Mesh mesh && mesh.IsValid)
+            {
+                guid = HandleMesh(mesh, symmetry, out code);
+            }
+
+            DA.SetData(1, code);
+            if (code == 0)
+            {
+                UuidList.Add(new Guid(guid));
+                DA.SetData(2, new SolveData(guid));
+            }
+            _existClosedGeo |= code == 1;
+            _existInvalidGeo |= code == 2;
+            _existSolveError |= code == 3;
+        }
 
         /// <summary>
         /// Codes are 1 for a solid Brep, 6 when passed through from the solver, and 3 for other
@@ -148,6 +189,7 @@ namespace ShapeMap.Components
         protected override void BeforeSolveInstance()
         {
             base.BeforeSolveInstance();
+            InitData();
             var doc = Grasshopper.Instances.ActiveDocument;
             ShapeMapInfo.AddDocumentToHandledDocList(doc);
 
@@ -232,7 +274,7 @@ namespace ShapeMap.Components
         }
         private void GenerateWarningInfo()
         {
-            // _needOutputWarn is not reset here, so branch {1} stays once any warning has fired.
+            // _needOutputWarn is reset by InitData at the start of each solution, not here.
             WarningInfo = new List<GH_String>(); 
 
             if (_existClosedGeo)
