@@ -25,7 +25,7 @@ namespace Grasshopper.Kernel
 {
     public enum GH_ParamAccess { item, list, tree }
 
-    public enum GH_Exposure { hidden, primary, secondary, tertiary }
+    public enum GH_Exposure { hidden, primary, secondary }
 
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
 
@@ -117,8 +117,6 @@ namespace Grasshopper.Kernel
         private readonly List<IGH_Param> _sources = new List<IGH_Param>();
 
         public string Name { get; internal set; }
-        public string NickName { get; internal set; }
-        public string Description { get; internal set; }
         public GH_ParamAccess Access { get; internal set; }
         public bool Optional { get; set; }
         public IGH_Structure VolatileData => _data;
@@ -181,8 +179,6 @@ namespace Grasshopper.Kernel
         protected int Add(GH_Param param, string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null)
         {
             param.Name = name;
-            param.NickName = nickname;
-            param.Description = description;
             param.Access = access;
             if (defaultValue != null)
             {
@@ -259,7 +255,7 @@ namespace Grasshopper.Kernel
                 destination = value;
                 return true;
             }
-            if (item is IConvertible && typeof(T).IsPrimitive)
+            if (item != null && item.GetType().IsPrimitive && typeof(T).IsPrimitive)
             {
                 destination = (T)Convert.ChangeType(item, typeof(T));
                 return true;
@@ -289,20 +285,10 @@ namespace Grasshopper.Kernel
 
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
-            Name = name;
-            NickName = nickname;
-            Description = description;
-            Category = category;
-            SubCategory = subCategory;
             RegisterInputParams(new GH_InputParamManager(Params.Input));
             RegisterOutputParams(new GH_OutputParamManager(Params.Output));
         }
 
-        public string Name { get; }
-        public string NickName { get; }
-        public string Description { get; }
-        public string Category { get; }
-        public string SubCategory { get; }
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
         public int RunCount { get; private set; }
 

@@ -90,6 +90,7 @@ std::u16string GuidString(const unsigned char* b) {
   return Widen(s);
 }
 
+// Called under cacheLock.
 std::u16string NewId() {
   static std::mt19937_64 random{std::random_device{}()};
   unsigned char b[16];
@@ -225,8 +226,8 @@ std::shared_ptr<Solve> Unroll(std::vector<V3> verts, const std::vector<Tri>& tri
 
 const char16_t* CacheSolve(std::shared_ptr<Solve> s) {
   if (!s) return u"";
-  std::u16string id = NewId();
   std::lock_guard<std::mutex> lock(cacheLock);
+  std::u16string id = NewId();
   solves[id] = s;
   return Returned(id);
 }
@@ -268,8 +269,8 @@ void AppendBorder(const Map& m, void* curves) {
 
 const char16_t* CacheMap(std::shared_ptr<Map> m, void* curves) {
   AppendBorder(*m, curves);
-  std::u16string id = NewId();
   std::lock_guard<std::mutex> lock(cacheLock);
+  std::u16string id = NewId();
   maps[id] = m;
   return Returned(id);
 }
@@ -313,9 +314,12 @@ const char16_t* SM_Handle_Brep(const void* pBrep, Plane symmetry, int mode, doub
         int found = -1;
         for (int a = -1; a <= 1 && found < 0; a++)
           for (int b = -1; b <= 1 && found < 0; b++)
-            for (int c = -1; c <= 1 && found < 0; c++)
-              for (int v : grid[key(gx + a, gy + b, gz + c)])
+            for (int c = -1; c <= 1 && found < 0; c++) {
+              auto cell = grid.find(key(gx + a, gy + b, gz + c));
+              if (cell == grid.end()) continue;
+              for (int v : cell->second)
                 if (Len(verts[v] - p) <= fix) found = v;
+            }
         if (found < 0) {
           found = (int)verts.size();
           verts.push_back(p);
