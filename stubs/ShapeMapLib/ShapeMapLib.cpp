@@ -60,6 +60,9 @@ struct Date {
 };
 
 using Tri = std::array<int, 3>;
+using Edge = std::pair<int, int>;
+
+Edge EdgeOf(int a, int b) { return {std::min(a, b), std::max(a, b)}; }
 
 // A solved shape: its 3D triangles, and the flat position of each vertex that was unrolled.
 struct Solve {
@@ -161,11 +164,11 @@ std::shared_ptr<Solve> Unroll(std::vector<V3> verts, const std::vector<Tri>& tri
     return nullptr;
   }
 
-  std::map<std::pair<int, int>, std::vector<int>> edges;
+  std::map<Edge, std::vector<int>> edges;
   for (int i = 0; i < (int)s->tris.size(); i++)
     for (int k = 0; k < 3; k++) {
       int a = s->tris[i][k], b = s->tris[i][(k + 1) % 3];
-      edges[{std::min(a, b), std::max(a, b)}].push_back(i);
+      edges[EdgeOf(a, b)].push_back(i);
     }
 
   s->flat.assign(s->verts.size(), V3{});
@@ -199,7 +202,7 @@ std::shared_ptr<Solve> Unroll(std::vector<V3> verts, const std::vector<Tri>& tri
     queue.pop();
     for (int k = 0; k < 3; k++) {
       int a = from[k], b = from[(k + 1) % 3];
-      for (int i : edges[{std::min(a, b), std::max(a, b)}]) {
+      for (int i : edges[EdgeOf(a, b)]) {
         if (visited[i]) continue;
         visited[i] = true;
         const Tri& t = s->tris[i];
@@ -241,14 +244,14 @@ std::shared_ptr<T> Find(const std::map<std::u16string, std::shared_ptr<T>>& cach
 
 // Appends each closed loop of the edges that only one mapped triangle has, at its placed position.
 void AppendBorder(const Map& m, void* curves) {
-  std::map<std::pair<int, int>, int> count;
+  std::map<Edge, int> count;
   for (const Tri& t : m.solve->mapped)
-    for (int k = 0; k < 3; k++) count[{std::min(t[k], t[(k + 1) % 3]), std::max(t[k], t[(k + 1) % 3])}]++;
+    for (int k = 0; k < 3; k++) count[EdgeOf(t[k], t[(k + 1) % 3])]++;
   std::multimap<int, int> next;
   for (const Tri& t : m.solve->mapped)
     for (int k = 0; k < 3; k++) {
       int a = t[k], b = t[(k + 1) % 3];
-      if (count[{std::min(a, b), std::max(a, b)}] == 1) next.emplace(a, b);
+      if (count[EdgeOf(a, b)] == 1) next.emplace(a, b);
     }
   while (!next.empty()) {
     int start = next.begin()->first, at = start;
@@ -374,6 +377,7 @@ int SM_GetPointsOnTarget(const char16_t* uuidStr, const void* pInputPoints, void
   std::vector<V3> points(ON_3dPointArray_Count(pInputPoints));
   if (!points.empty()) ON_3dPointArray_CopyValues(pInputPoints, &points[0].x);
   const V3 unset{kUnset, kUnset, kUnset};
+  const double uu = Dot(m->u, m->u), vv = Dot(m->v, m->v);
   for (V3 p : points) {
     V3 out = unset, normal = unset;
     Tri hit{};
@@ -381,7 +385,6 @@ int SM_GetPointsOnTarget(const char16_t* uuidStr, const void* pInputPoints, void
       V3 f = ToFlat(s, p, &hit);
       if (f.x != kUnset) out = m->Place(f);
     } else {
-      double uu = Dot(m->u, m->u), vv = Dot(m->v, m->v);
       V3 f{Dot(p - m->origin, m->u) / uu, Dot(p - m->origin, m->v) / vv, 0};
       for (const Tri& t : s.mapped) {
         V3 w = Barycentric(f, s.flat[t[0]], s.flat[t[1]], s.flat[t[2]]);
