@@ -39,8 +39,8 @@ namespace ShapeMap
             if (!ClearCacheHandledDocList.Contains(id))
             {
                 ghDoc.SolutionEnd += Document_SolutionEnd;
-                // Attached once per new document, so the removed handler is added several times
-                // and runs once per registration.
+                // Detached first, so the server holds the removed handler once for all documents.
+                Instances.DocumentServer.DocumentRemoved -= DocumentRemoved;
                 Instances.DocumentServer.DocumentRemoved += DocumentRemoved;
 
                 ClearCacheHandledDocList.Add(id);

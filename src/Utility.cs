@@ -112,7 +112,7 @@ namespace ShapeMap
         /// <returns></returns>
 		public static string GetShapeMapBorderPointPlane(string uuidStr, Point3d pt, Plane plane, double scaleFact, out Curve[] curves)
       {
-         Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer();
+         using Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer();
          IntPtr ptr_arr = array.NonConstPointer();
          IntPtr ptr_str = UnsafeNativeMethods.SM_PlaceMapBorder(uuidStr, pt, plane, scaleFact, ptr_arr);
             // A zero return means the native side failed; curves is then null and so is the
@@ -138,7 +138,7 @@ namespace ShapeMap
         /// <returns></returns>
 		public static string GetShapeMapBorder2Lines(string uuidStr, Line line1, Line line2, bool keepArea, out Curve[] curves) 
         { 
-            Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer(); 
+            using Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer(); 
             IntPtr ptr_arr = array.NonConstPointer();
             IntPtr ptr_str = UnsafeNativeMethods.SM_PlaceMapBorder2Lines(uuidStr, ref line1, ref line2, keepArea, ptr_arr);
 
@@ -172,6 +172,9 @@ namespace ShapeMap
             for (int i = 0; i < outputNormals.Length; ++i)
                 outputVectors[i] = new Vector3d(outputNormals[i]);
 
+            inPoints.Dispose();
+            outPoints.Dispose();
+            outVectors.Dispose();
             return success;
         }
 
@@ -202,7 +205,7 @@ namespace ShapeMap
         /// <param name="borderCurves"></param>
         internal static string GetShapeMapBorder2Planes(string uuidStr, Plane plane0, Plane plane1, double scale, out Curve[] borderCurves)
         {
-            Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer();
+            using Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer();
             IntPtr ptr_arr = array.NonConstPointer();
             IntPtr ptr_str = UnsafeNativeMethods.SM_PlaceMapBorder2Planes(uuidStr, ref plane0, ref plane1, scale, ptr_arr);
             // The planes are passed by ref; the result is null on failure, otherwise the native

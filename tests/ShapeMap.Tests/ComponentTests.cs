@@ -94,7 +94,11 @@ namespace ShapeMap.Tests
         {
             var solver = (GH_Component)Activator.CreateInstance(type);
             Give(solver.Params.Input[0], OpenCylinder);
+            // As left by an earlier solve of a closed shape: this solution neither warns nor adds branch {1}.
+            type.GetField("_existClosedGeo", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(solver, true);
             NewDocument(solver).NewSolution(false);
+            Assert.Empty(solver.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+            Assert.Equal(1, solver.Params.Output[0].VolatileData.PathCount);
 
             var info = solver.Params.Output[0].VolatileData.get_Branch(new GH_Path(0)).Cast<GH_String>().Select(s => s.Value).ToList();
             Assert.StartsWith(version ?? "Version: ", info[0]);
@@ -232,6 +236,9 @@ namespace ShapeMap.Tests
             doc.NewSolution(false);
             Assert.Equal("An error occurred.", Assert.Single(map.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
             Assert.Contains(doc.DocumentID, ShapeMapInfo.ClearCacheHandledDocList);
+            NewDocument(new ShapeMapComponent()).NewSolution(false);
+            var removed = (Delegate)typeof(GH_DocumentServer).GetField("DocumentRemoved", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Instances.DocumentServer);
+            Assert.Single(removed.GetInvocationList());
 
             Instances.DocumentServer.RemoveDocument(doc);
             Assert.DoesNotContain(doc.DocumentID, ShapeMapInfo.ClearCacheHandledDocList);
