@@ -72,12 +72,12 @@ namespace ShapeMap
         }
 
         /// <summary>
-        /// Splits at the parameters from CurveDisDiscontinuityParas by trimming between each
+        /// Splits at the parameters from CurveDiscontinuityParas by trimming between each
         /// neighbouring pair; with a single parameter the curve itself is returned, not a copy.
         /// </summary>
         internal static List<Curve> BreakCurve2(Curve curve)
         {
-            var ts = CurveDisDiscontinuityParas(curve);
+            var ts = CurveDiscontinuityParas(curve);
             var list = new List<Curve>();
 
             if(ts.Count == 1)
@@ -101,7 +101,7 @@ namespace ShapeMap
         {
             // Returns null when no corner or start parameter was found, so BreakCurves can hold
             // null entries.
-            var ts = CurveDisDiscontinuityParas(curve);
+            var ts = CurveDiscontinuityParas(curve);
             if(ts.Count == 0) { return null; }
 
             var t0 = curve.Domain.Min;
@@ -147,11 +147,10 @@ namespace ShapeMap
         /// </summary>
         /// <param name="curve"></param>
         /// <returns></returns>
-        internal static List<double> CurveDisDiscontinuityParas(Curve curve)
+        internal static List<double> CurveDiscontinuityParas(Curve curve)
         {
             // Corner parameters in increasing order; an open curve always starts with its start
             // parameter, and a closed curve always ends with its end parameter.
-            var tList = new List<double>();
             //角度容差
             var angleTolerance = RhinoDoc.ActiveDoc.ModelAngleToleranceRadians;
             //曲线定义域
@@ -159,7 +158,7 @@ namespace ShapeMap
             var end = curve.Domain.Max;
             // Reads the tolerance from the active Rhino document, so a document must be open.
             double ct = start;
-            var nurbsVs = new List<double>();
+            var cornerParas = new List<double>();
             //首位顶点处理方式不同
             if (curve.IsClosed)
             {
@@ -169,12 +168,12 @@ namespace ShapeMap
                 Vector3d endV = curve.TangentAt(end);
                 if (startV.IsParallelTo(endV, angleTolerance) != 1)
                 {
-                    nurbsVs.Add(start);
+                    cornerParas.Add(start);
                 }
             }
             else
             {
-                nurbsVs.Add(start);
+                cornerParas.Add(start);
             }
             //寻找内部顶点
             while (curve.GetNextDiscontinuity(Continuity.C1_continuous, start, end, out ct) && Math.Abs(end - ct) >= 4.9407e-320)
@@ -187,7 +186,7 @@ namespace ShapeMap
                 if (tan1.IsParallelTo(tan2, angleTolerance) != 1)
                 {
                     //不连续但不存在角度变化的点不添加
-                    nurbsVs.Add(ct);
+                    cornerParas.Add(ct);
                 }
             }
             //添加闭合曲线终点
@@ -195,10 +194,10 @@ namespace ShapeMap
             {
                 // The end closes the parameter list so that trimming between pairs covers the last
                 // span up to the end of the curve.
-                nurbsVs.Add(end);
+                cornerParas.Add(end);
             }
 
-            return nurbsVs;
+            return cornerParas;
         }
 
         /// <summary>
@@ -328,7 +327,7 @@ namespace ShapeMap
                 foreach (var subCrvPoints in curvePoints)
                 {
                     //获取新的点阵列，并检查每条曲线是否有效
-                    var pointsOnTarget = Utility.GetMappedPointsOnTarget(guid, subCrvPoints.ToArray(), out var pts, out _, pull, from3dTo2d);
+                    Utility.GetMappedPointsOnTarget(guid, subCrvPoints.ToArray(), out var pts, out _, pull, from3dTo2d);
                     //添加曲线转换后的点序列
                     subCrvPointsOn3d.Add(new List<Point3d>(pts));
                 }
@@ -352,7 +351,7 @@ namespace ShapeMap
             foreach (var subCrvPoints in subCurvesPoints)
             {
                 //获取新的点阵列，并检查每条曲线是否有效
-                var pointsOnTarget = Utility.GetMappedPointsOnTarget(guid, subCrvPoints.ToArray(), out var pts, out _, pull, from3dTo2d);
+                Utility.GetMappedPointsOnTarget(guid, subCrvPoints.ToArray(), out var pts, out _, pull, from3dTo2d);
                 //添加曲线转换后的点序列
                 subCurvesPointsOn3d.Add(new List<Point3d>(pts));
             }
