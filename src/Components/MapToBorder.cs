@@ -86,8 +86,8 @@ public class MapToBorder : GH_TaskCapableComponent<MapSolveResults>
 
             // Pull is fixed to false here because a point on the flat target has no shape normal
             // to report.
-            var le = Task.Run(() => MapToShape.Compute(mapData, geoObject, length, false, true), CancelToken);
-            TaskList.Add(le);
+            var task = Task.Run(() => MapToShape.Compute(mapData, geoObject, length, false, true), CancelToken);
+            TaskList.Add(task);
 
             return;
         }

@@ -87,8 +87,8 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
             DA.GetData(3, ref pull);
 
             // From3dTo2d is false: this component maps from the flat target onto the 3D shape.
-            var le = Task.Run(() => Compute(mapData, geoObject, length, pull, false), CancelToken);
-            TaskList.Add(le);
+            var task = Task.Run(() => Compute(mapData, geoObject, length, pull, false), CancelToken);
+            TaskList.Add(task);
             return;
         }
 
@@ -197,30 +197,24 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
         // curve before point, so anything castable to a curve is mapped as a curve.
         if (geo is GH_Curve ghCurve)
         {
-            var curve = ghCurve.Value;
-            res = ComputeCurve(mapData, curve, length, pull, from3dTo2d);
-            return res;
+            return ComputeCurve(mapData, ghCurve.Value, length, pull, from3dTo2d);
         }
 
         if (geo is GH_Point ghPoint)
         {
-            var pt = ghPoint.Value;
-            res = ComputePoint(mapData, pt, length, pull, from3dTo2d);
-            return res;
+            return ComputePoint(mapData, ghPoint.Value, length, pull, from3dTo2d);
         }
 
         var tCurve = new GH_Curve();
         if (tCurve.CastFrom(geo))
         {
-            res = ComputeCurve(mapData, tCurve.Value, length, pull, from3dTo2d);
-            return res;
+            return ComputeCurve(mapData, tCurve.Value, length, pull, from3dTo2d);
         }
 
         var tPoint = new GH_Point();
         if (tPoint.CastFrom(geo))
         {
-            res = ComputePoint(mapData, tPoint.Value, length, pull, from3dTo2d);
-            return res;
+            return ComputePoint(mapData, tPoint.Value, length, pull, from3dTo2d);
         }
 
         // Geometry that casts to neither curve nor point is reported as invalid, not as a mapping
@@ -246,8 +240,8 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
 
         // Mapping is looked up by the MapData id; a false return means no target point was
         // produced, so nothing is output.
-        var b = PointUtility.MapPointToTarget(point, out var point2, out var normal, mapData.Id, pull, from3dTo2d);
-        if (!b)
+        var mapped = PointUtility.MapPointToTarget(point, out var mappedPoint, out var normal, mapData.Id, pull, from3dTo2d);
+        if (!mapped)
         {
             res.IsError = true;
             return res;
@@ -255,12 +249,12 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
 
         // An invalid mapped point is still output but flagged, so the caller warns while keeping
         // the value.
-        if (!point2.IsValid)
+        if (!mappedPoint.IsValid)
         {
             res.IsError = true;
         }
 
-        res.Geometry = point2;
+        res.Geometry = mappedPoint;
         // A normal is reported only when pulling; it must be both valid and set, otherwise the
         // point is kept and the result flagged.
         if (pull)
@@ -298,16 +292,16 @@ public class MapToShape : GH_TaskCapableComponent<MapSolveResults>
         var ptList = CurveUtility.DivideCurveToPoints(curveList, isClosedList, length);
 
         // 映射到目标上
-        var pt3List =
+        var mappedPtList =
             CurveUtility.MapPointsOnCurveToTarget(ptList, mapData.Id, pull, from3dTo2d);
 
         // 生成结果曲线
-        var curve2 = CurveUtility.CreateCurveFromPoints(pt3List, isPeriodicList);
+        var mappedCurves = CurveUtility.CreateCurveFromPoints(mappedPtList, isPeriodicList);
 
         // Only the first rebuilt curve is output, because the Geometry output is a single item.
-        if (curve2 != null && curve2.Length > 0)
+        if (mappedCurves != null && mappedCurves.Length > 0)
         {
-            res.Geometry = curve2[0];
+            res.Geometry = mappedCurves[0];
         }
         else
         {

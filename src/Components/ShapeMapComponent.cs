@@ -200,29 +200,29 @@ public class ShapeMapComponent : GH_Component
         {
             var param = base.Params.Input[i];
 
-            var pathCount2 = param.VolatileData.PathCount;
+            var paramPathCount = param.VolatileData.PathCount;
             // The first checked input sets the branch count that every other input must equal.
             if (pathCount < 0)
             {
-                pathCount = pathCount2;
+                pathCount = paramPathCount;
             }
 
-            if (pathCount != pathCount2)
+            if (pathCount != paramPathCount)
             {
                 IsInvalidInput = true;
                 return;
             }
 
-            var partern = param.VolatileData.StructureProxy;
-            if (match == null) match = partern;
+            var structure = param.VolatileData.StructureProxy;
+            if (match == null) match = structure;
             else
             {
                 // Branch sizes are compared index by index against the first input; an index past
                 // the end of the first input's structure throws and is caught as a mismatch.
-                for (var l = 0; l < partern.Count; l++)
+                for (var l = 0; l < structure.Count; l++)
                     try
                     {
-                        if (match[l].Count != partern[l].Count)
+                        if (match[l].Count != structure[l].Count)
                         {
                             IsInvalidInput = true;
                             return;
