@@ -92,8 +92,8 @@ namespace ShapeMap
                 }
             }
             SimpleArrayGuid clearList = new SimpleArrayGuid(uuidList);
-            IntPtr ptr_str = clearList.NonConstPointer();
-            UnsafeNativeMethods.SM_CleanCacheData(ptr_str);
+            IntPtr ptr_list = clearList.NonConstPointer();
+            UnsafeNativeMethods.SM_CleanCacheData(ptr_list);
             // The native list is disposed only after the native call has finished with its
             // pointer.
             clearList.Dispose();
@@ -123,8 +123,7 @@ namespace ShapeMap
             }
 
             curves = array.ToNonConstArray();
-            string error = Marshal.PtrToStringUni(ptr_str);
-         return error;
+            return Marshal.PtrToStringUni(ptr_str);
       }
 
         /// <summary>
@@ -144,15 +143,14 @@ namespace ShapeMap
 
                 if (ptr_str == IntPtr.Zero) { curves = null; return null; }
 
-                curves = array.ToNonConstArray(); string error = Marshal.PtrToStringUni(ptr_str);
+                curves = array.ToNonConstArray();
 
-            return error;
+            return Marshal.PtrToStringUni(ptr_str);
         }
 
         public static int GetMappedPointsOnTarget(string uuidStr, Point3d[] inputPoints, out Point3d[] outputPoints, out Vector3d[] outputVectors, bool pull, bool from3dTo2d)
         {
-            SimpleArrayPoint3d inPoints;
-            inPoints = new Rhino.Runtime.InteropWrappers.SimpleArrayPoint3d(inputPoints);
+            SimpleArrayPoint3d inPoints = new SimpleArrayPoint3d(inputPoints);
             IntPtr ptrInPoints = inPoints.NonConstPointer();
 
             SimpleArrayPoint3d outPoints = new SimpleArrayPoint3d();
@@ -208,13 +206,12 @@ namespace ShapeMap
             using Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer array = new Rhino.Runtime.InteropWrappers.SimpleArrayCurvePointer();
             IntPtr ptr_arr = array.NonConstPointer();
             IntPtr ptr_str = UnsafeNativeMethods.SM_PlaceMapBorder2Planes(uuidStr, ref plane0, ref plane1, scale, ptr_arr);
-            // The planes are passed by ref; the result is null on failure, otherwise the native
-            // message string.
+            // The planes are passed by ref; the result is null on failure, otherwise the new map
+            // id.
             if (ptr_str == IntPtr.Zero) { borderCurves = null; return null; }
 
             borderCurves = array.ToNonConstArray();
-            string error = Marshal.PtrToStringUni(ptr_str);
-            return error;
+            return Marshal.PtrToStringUni(ptr_str);
         }
     }
 }
